@@ -359,7 +359,7 @@ namespace Samsung_Full_Firmware_Maker
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.RedirectStandardError = true;
             p.EnableRaisingEvents = false;
-            p.StartInfo.Arguments = string.Format(@"-cf ""BOOTLOADER_{0}.tar"" --format=ustar C:\Samsung\boot.img C:\Samsung\param.img C:\Samsung\sboot.bin", getSafeFileName);
+            p.StartInfo.Arguments = string.Format(@"-cf ""BOOTLOADER_{0}.tar"" --format=ustar C:\Samsung\boot.img C:\Samsung\param.bin C:\Samsung\sboot.bin", getSafeFileName);
             p.Start();
             p.WaitForExit();
             p.StartInfo.Arguments = string.Format(@"-cf ""PDA_{0}.tar"" --format=ustar C:\Samsung\boot.img C:\Samsung\param.bin C:\Samsung\sboot.bin C:\Samsung\recovery.img C:\Samsung\system.img", getSafeFileName);
@@ -421,7 +421,7 @@ namespace Samsung_Full_Firmware_Maker
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.RedirectStandardError = true;
             p.EnableRaisingEvents = false;
-            p.StartInfo.Arguments = string.Format(@"-cf ""BOOTLOADER_{0}.tar"" --format=ustar C:\Samsung\boot.img C:\Samsung\param.img C:\Samsung\sboot.bin", getSafeFileName);
+            p.StartInfo.Arguments = string.Format(@"-cf ""BOOTLOADER_{0}.tar"" --format=ustar C:\Samsung\boot.img C:\Samsung\param.bin C:\Samsung\sboot.bin", getSafeFileName);
             p.Start();
             p.WaitForExit();
             p.StartInfo.Arguments = string.Format(@"-cf ""PDA_{0}.tar"" --format=ustar C:\Samsung\boot.img C:\Samsung\param.bin C:\Samsung\sboot.bin C:\Samsung\recovery.img C:\Samsung\system.img", getSafeFileName);
