@@ -92,6 +92,10 @@ namespace Samsung_Full_Firmware_Maker
                 txtFileDir.Text = getOpenDialog.FileName;
                 getFileName = getOpenDialog.FileName;
                 getSafeFileName = getOpenDialog.SafeFileName.Replace(".tar.md5", "");
+                if (getFileStream != null)
+                {
+                    getFileStream.Close();
+                }
                 getFileStream = getOpenDialog.OpenFile();
                 lblStatus.Content = "Click Unpack...";
             }
@@ -181,6 +185,7 @@ namespace Samsung_Full_Firmware_Maker
             {
                 root += Path.DirectorySeparatorChar;
             }
+            source.Seek(0, SeekOrigin.Begin);
             TarInputStream tarIn = new TarInputStream(source);
             TarEntry entry;
             while ((entry = tarIn.GetNextEntry()) != null)
@@ -395,9 +400,13 @@ namespace Samsung_Full_Firmware_Maker
             p2.WaitForExit();
 
             //rename tar files to *.tar.md5
+            File.Delete(string.Format("BOOTLOADER_{0}.tar.md5", getSafeFileName));
             File.Move(string.Format("BOOTLOADER_{0}.tar", getSafeFileName), string.Format("BOOTLOADER_{0}.tar.md5", getSafeFileName));
+            File.Delete(string.Format("PDA_{0}.tar.md5", getSafeFileName));
             File.Move(string.Format("PDA_{0}.tar", getSafeFileName), string.Format("PDA_{0}.tar.md5", getSafeFileName));
+            File.Delete(string.Format("CSC_{0}.tar.md5", getSafeFileName));
             File.Move(string.Format("CSC_{0}.tar", getSafeFileName), string.Format("CSC_{0}.tar.md5", getSafeFileName));
+            File.Delete(string.Format("MODEM_{0}.tar.md5", getSafeFileName));
             File.Move(string.Format("MODEM_{0}.tar", getSafeFileName), string.Format("MODEM_{0}.tar.md5", getSafeFileName));
             try
             {
