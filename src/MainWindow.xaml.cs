@@ -111,8 +111,7 @@ namespace Samsung_Full_Firmware_Maker
             {
                 lblStatus.Content = "Unpacking.. Please wait....";
                 SetAppState(AppStates.Processing);
-                TarArchive tarArchive = TarArchive.CreateInputTarArchive(getFileStream);
-                getCurTar = tarArchive;
+                getCurTar = TarArchive.CreateInputTarArchive(getFileStream);
                 //prepare output folder.
                 try
                 {
